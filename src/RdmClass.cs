@@ -123,6 +123,7 @@ namespace pegasus
                 if (bReturn != false)
                     break;
             }
+            vUsbDmxClass.USBdevice = hnd;
             universe = 0;
         }//end ctor
 
