@@ -297,7 +297,10 @@ namespace pegasus
             if (result == 0)
                 lblStatus.Text = job + ": done";
             else
+            {
+                RdmClass.GetErrorString(result);
                 lblStatus.Text = job + " failed (" + result + "): " + RdmClass.GetGlobalBuf();
+            }
         }
 
         /// <summary>

@@ -187,7 +187,7 @@ namespace pegasus
         /// <summary>
         /// The message goes into the global buffer; the returned string is always empty.
         /// </summary>
-        private static string GetErrorString(int error)
+        internal static string GetErrorString(int error)
         {
             string errstr = "";
             switch ((VUSBDMX_ERROR)error)

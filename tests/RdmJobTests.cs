@@ -144,9 +144,9 @@ namespace pegasus.Tests
                 Line.Enter(form, "txtAddress", "twenty", "btnAddress");
                 Assert.Equal("DMX address: 'twenty' is not a number.", Line.Status(form));
                 Line.Enter(form, "txtAddress", "513", "btnAddress");
-                Assert.StartsWith("DMX address failed", Line.Status(form));
+                Assert.Equal("DMX address failed (-21): Receive (timeout)!", Line.Status(form));
                 Line.Enter(form, "txtLabel", new string('x', 33), "btnLabel");
-                Assert.StartsWith("Label failed", Line.Status(form));
+                Assert.Equal("Label failed (-21): Receive (timeout)!", Line.Status(form));
                 Assert.Empty(Line.Since(mark));
             }
         }
