@@ -258,12 +258,15 @@ namespace pegasus
 
             initDevices();
             ClearGlobalBuf();
+            // The handle opened before is released, and the senders get the new one.
+            RdmClose();
             for (uHardwareCount = 0; uHardwareCount < 10; uHardwareCount++)
             {
                 bool bReturn = vUsbDmxClass.vusbdmx_open(uHardwareCount, ref hnd);
                 if (bReturn != false)
                     break;
             }
+            vUsbDmxClass.USBdevice = hnd;
             u = myUniverse;
             universe = u;
             // The second test repeats the first, so a handle is rejected only when it equals
@@ -424,12 +427,12 @@ namespace pegasus
             pTx.data[19] = pTx.GetLowByte(0x0082);
             pTx.data[17] = 0x30;
             pTx.data[13] = 0x01;
-            // Each char is cast to a byte, so only the low 8 bits of each character are sent. A
-            // label longer than 235 characters runs past the 256-byte packet.
-            pTx.data[20] = (byte)label.Length;
+            // Each char is cast to a byte, so only the low 8 bits of each character are sent. The
+            // length is capped at the 235 bytes that the 256-byte packet holds after its header.
+            pTx.data[20] = (byte)Math.Min(label.Length, RdmPacket.RPKT_MAX_LEN - 0x15);
             pTx.len = (ulong)(0x15 + pTx.data[20]);
 
-            for (int i = 0; i < label.Length; i++)
+            for (int i = 0; i < pTx.data[20]; i++)
                 pTx.data[21 + i] = (byte)label[i];
 
             pTx.SetDestinationUID(uid);
@@ -588,7 +591,8 @@ namespace pegasus
             }
             if (rl < 0)
             {
-                SetGlobalBuf("--- " + GetErrorString(rl) + " ---: Retrying... ");
+                GetErrorString(rl);
+                SetGlobalBuf("--- " + GetGlobalBuf() + " ---: Retrying... ");
                 return rl;
             }
 
@@ -830,7 +834,7 @@ namespace pegasus
 
                 i = 0;
                 // Each UID takes 6 bytes of buf. The do-loop repeats the branch request until a
-                // pass returns no UIDs, because the devices found are muted and stop answering.
+                // pass mutes no UIDs, because the devices found are muted and stop answering.
                 NoOfUIDs = len / 6;
                 while (len > 0)
                 {
@@ -861,16 +865,16 @@ namespace pegasus
                         if (bFoundDevice == true)
                         {
                             errStr = "*** Found NEW device " + uid.ToString("X") + " ***";
-                            // The UID is written before the bound check. When the list already
-                            // holds 128 entries this write goes past the end of UIDList.
-                            UIDList[TotalDevices] = uid;
-                            if (TotalDevices < MAX_DEVICE_LIST_COUNT) TotalDevices++;
+                            // A full list of 128 entries takes no more UIDs.
+                            if (TotalDevices < MAX_DEVICE_LIST_COUNT) UIDList[TotalDevices++] = uid;
                             UidsFound++;
                         }
                     }
                     else
                     {
+                        // An unmuted UID answers again, so it must not keep the do-loop going.
                         errStr = "ERROR Mute Failed for: " + uid.ToString("X");
+                        NoOfUIDs--;
                     }
                 }
             } while (NoOfUIDs > 0);
@@ -1231,6 +1235,7 @@ namespace pegasus
 
 		        // Sixteen bytes are consumed per reply, and then the loop looks for another
 		        // preamble in the same capture.
+		        i += 16;
 		        slots -= 16;
 	        }
 
@@ -1312,9 +1317,8 @@ namespace pegasus
 	        {
 		        return -21;
 	        }
-	        // Both PID bytes must differ for the reply to be rejected; a reply that matches either
-	        // the high or the low byte of the requested PID passes on to frame analysis.
-	        if(txbuffer[18] != rxbuffer[21] && txbuffer[19] != rxbuffer[22])
+	        // A reply whose PID differs from the requested one in either byte is rejected.
+	        if(txbuffer[18] != rxbuffer[21] || txbuffer[19] != rxbuffer[22])
 	        {
 		        return -21;
 	        }

@@ -76,16 +76,25 @@ namespace pegasus
             binReader = new BinaryReader(File.Open(iFileInfo,
                                          FileMode.Open, FileAccess.Read));
 
-            ReadHeader(binReader);
-
-            binReader.Close();
+            // An empty file reads no header, so it must not pass on the previous file's fields.
+            mNumLumIds = 0;
+            try
+            {
+                ReadHeader(binReader);
+            }
+            finally
+            {
+                binReader.Close();
+            }
 
             // check if pieces of info valid
             if(mNumLumIds > kMAX_NUM_LUM_IDS || mNumLumIds == 0)
                 return false;
             if(mNumRecords > kMAX_NUM_RECORDS || mNumRecords == 0)
                 return false;
-            if(mRecordLen > kMAX_RECORDLEN || mRecordLen == 0)
+            // A record, with the 3-byte EEPROM address SendEPFile puts before it, must fit the
+            // data bytes of one message.
+            if(mRecordLen + 3 > kMAX_CMD_DATA_SIZE || mRecordLen == 0)
                 return false;
 
             return true;
@@ -98,8 +107,7 @@ namespace pegasus
             byte[] bufNow = new byte[kMAX_STR_LEN];
             byte tempByte;
 
-            // An empty file leaves every header field unchanged, so ValidateFiles then judges the
-            // values from the previous read.
+            // An empty file leaves every header field unchanged.
             if (binReader.PeekChar() != -1)
             {
                 // Header layout: 4 date bytes, lum id count, lum id, a 12-byte zero-padded name,
@@ -344,10 +352,7 @@ namespace pegasus
                     bufTemp[lenFile++] = (byte)(cal[j] & 0xff);
                     bufTemp[lenFile++] = (byte)((cal[j] >> 8) & 0xff);
                 }
-                // lenFile ends one past the last written byte. After this decrement, n values give
-                // a length of 2n+2 rather than 2n+3. For example, 4 values write 11 bytes and send
-                // 10.
-                lenFile--;
+                // lenFile ends one past the last written byte, so n values give a length of 2n+3.
                 SendOSRecord(kBROADCAST_ADDR, bufTemp, (byte)lenFile);
             }
             catch (Exception e1)

@@ -123,12 +123,12 @@ namespace pegasus
             byte len;
             byte[] slotBuf = new byte[255];
             byte[] cslots = new byte[255];
+            FileStream fs = null;
 
 
             try
             {
-                // The stream stays open if an exception is thrown before Close.
-                FileStream fs = new FileStream(fileName, FileMode.Open);
+                fs = new FileStream(fileName, FileMode.Open);
                 BinaryReader br = new BinaryReader(fs);
 
                 //Read the header
@@ -228,6 +228,9 @@ namespace pegasus
             catch (Exception e)
             {
                 string ex = e.Message;
+                // A short or unreadable file still has its stream closed.
+                if (fs != null)
+                    fs.Close();
             }
 
             return totalPages;

@@ -67,20 +67,28 @@ namespace pegasus
 
 		/// <summary>
 		/// Opens the file, reads its header into the fields, then range-checks them. Returns false
-		/// if any count is zero or over its limit.
+		/// if any count is zero or over its limit, or the file is empty.
 		/// </summary>
 		public bool ValidateFiles(string iFileInfo)
 		{
 			BinaryReader br;
 			FileStream fs =File.Open(iFileInfo,FileMode.Open,FileAccess.Read);
 			br= new BinaryReader(fs);
-			ReadHeader(br);
-			br.Close();
+			mNumLumIds = 0;
+			try
+			{
+				ReadHeader(br);
+			}
+			finally
+			{
+				br.Close();
+			}
 			if(mNumLumIds> kMAX_NUM_LUM_IDS || mNumLumIds<=0)
 				return false;
 			if(mNumRecords > kMAX_NUM_RECORDS || mNumRecords<=0)
 				return false;
-			if(mRecordLen > kMAX_RECORDLEN || mRecordLen<=0)
+			// SendFile sends the record length plus 3 bytes, which must fit one message's data.
+			if(mRecordLen + 3 > kMAX_CMD_DATA_SIZE || mRecordLen<=0)
 				return false;
 			return true;
 		}

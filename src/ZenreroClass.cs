@@ -92,14 +92,21 @@ namespace pegasus
 
         /// <summary>
         /// Reads the header and rejects zero or out-of-range luminaire id count, record count or
-        /// record length.
+        /// record length; an empty file has no id count.
         /// </summary>
         public bool ValidateFiles(string iFileInfo)
         {
 
             BinaryReader binReader = new BinaryReader(File.Open(iFileInfo, FileMode.Open, FileAccess.Read));
-            ReadHeader(binReader);
-            binReader.Close();
+            mNumLumIds = 0;
+            try
+            {
+                ReadHeader(binReader);
+            }
+            finally
+            {
+                binReader.Close();
+            }
             
             if (mNumLumIds > kMAX_NUM_LUM_IDS || mNumLumIds == 0)
                 return false;//invalid Number of LumIds
@@ -107,7 +114,8 @@ namespace pegasus
             if (mNumRecords > kMAX_NUM_RECORDS || mNumRecords == 0)
                 return false;//invalid Number of records
 
-            if (mRecordLen > kMAX_RECORDLEN || mRecordLen == 0)
+            // The record and the 3-byte EEPROM address must fit the data bytes of one message.
+            if (mRecordLen + 3 > kMAX_CMD_DATA_SIZE || mRecordLen == 0)
                 return false; //invalid record length
 
             return true;
@@ -345,10 +353,7 @@ namespace pegasus
                     byteSend[j++] = (byte)(cal[len] & 0xFF);
                     byteSend[j++] = (byte)((cal[len] >> 8) & 0xFF);
                 }
-                // The length sent is one less than the number of bytes written, so the last
-                // calibration byte is not sent.
-                j = j - 1;
-
+                // j is the number of bytes written, all of which are sent.
                 SendOSRecord(kBROADCAST_ADDR, byteSend, (byte)(j));
             }
             catch (Exception e)

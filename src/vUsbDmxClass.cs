@@ -88,7 +88,7 @@ namespace pegasus
         //IF time_break = 0, driver uses 100µs-888.8ns-(5µs)not to break Mark.it must be more than 92µs breaktime, the driver is building internaly a break time around 95µs
         //IF time_mab = 0, driver uses 12µs-888.8ns
         //IF time_mab = time - time_break
-        [DllImport("VUSBDMX.dll")]
+        [DllImport("VUSBDMX.dll", SetLastError = true)]
         public static extern bool vusbdmx_tx(uint h, byte universe, ushort slots, 
 														[MarshalAs ( UnmanagedType.LPArray )]  byte [] buffer, 
 														byte config, float time, float time_break,
@@ -211,10 +211,13 @@ namespace pegasus
             st = "Error (data): vusbdmx_tx(); status = " + pstatus.ToString("X");
             // The break is sent even when the data frame failed, so the fixture always sees a
             // frame boundary.
-            if (false == vusbdmx_tx(h, 0, 0, buffer, VUSBDMX_BULK_CONFIG_SPEED | VUSBDMX_BULK_CONFIG_NORETX | VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0006f, 0.0001f, out ptimestamp, ref pstatus) && msgCount > 0)
+            if (false == vusbdmx_tx(h, 0, 0, buffer, VUSBDMX_BULK_CONFIG_SPEED | VUSBDMX_BULK_CONFIG_NORETX | VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0006f, 0.0001f, out ptimestamp, ref pstatus))
             {
-                MessageBox.Show("ERROR (break): usbdmx_tx() error");
-                msgCount--;
+                if (msgCount > 0)
+                {
+                    MessageBox.Show("ERROR (break): usbdmx_tx() error");
+                    msgCount--;
+                }
             }
             else if (pstatus != vUsbDmxClass.VUSBDMX_BULK_STATUS_OK)
             {
@@ -237,9 +240,8 @@ namespace pegasus
             string st;
             byte pstatus = 0;
 
-            // The check is made before the 2 bytes are added, so a slots value of 512 or 513
-            // overruns LSbuffer in the copy below.
-            if (slots > 513) //512 slots plus one byte
+            // The 2 prefix bytes are added below, and the frame must still fit LSbuffer.
+            if (slots > 511) //512 slots plus one byte, less the 2 prefix bytes
             {
                 return;
             }
@@ -260,8 +262,8 @@ namespace pegasus
             {
                 int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 MessageBox.Show("ERROR (data): usbdmx_tx() error = " + error.ToString());
-                // The retry sends the unprefixed buffer with the adjusted length.
-                if (false == vusbdmx_tx(h, 0, slots, buffer, VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0002f, 0.00002f, out ptimestamp, ref pstatus))
+                // The retry sends the same prefixed frame.
+                if (false == vusbdmx_tx(h, 0, slots, LSbuffer, VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0002f, 0.00002f, out ptimestamp, ref pstatus))
                 {
                     if (msgCount > 0)
                         MessageBox.Show("ERROR (high speed data): usbdmx_tx() error");
@@ -274,10 +276,13 @@ namespace pegasus
 
 
             st = "Error (data): vusbdmx_tx(); status = " + pstatus.ToString("X");
-            if (false == vusbdmx_tx(h, 0, 0, buffer, VUSBDMX_BULK_CONFIG_SPEED | VUSBDMX_BULK_CONFIG_NORETX | VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0006f, 0.0001f, out ptimestamp, ref pstatus) && msgCount > 0)
+            if (false == vusbdmx_tx(h, 0, 0, buffer, VUSBDMX_BULK_CONFIG_SPEED | VUSBDMX_BULK_CONFIG_NORETX | VUSBDMX_BULK_CONFIG_BLOCK, 0.1f, 0.0006f, 0.0001f, out ptimestamp, ref pstatus))
             {
-                MessageBox.Show("ERROR (break): usbdmx_tx() error");
-                msgCount--;
+                if (msgCount > 0)
+                {
+                    MessageBox.Show("ERROR (break): usbdmx_tx() error");
+                    msgCount--;
+                }
             }
             else if (pstatus != vUsbDmxClass.VUSBDMX_BULK_STATUS_OK)
             {
@@ -297,7 +302,7 @@ namespace pegasus
         {
 
             byte pstatus = 0;
-            if (slots > 513) //512 slots plus one byte
+            if (slots > 511) //512 slots plus one byte, less the 2 prefix bytes
             {
                 return;
             }

@@ -25,6 +25,11 @@ namespace pegasus.Tests
                 AssertFrame(frames[6], 2, data.Skip(4));
                 AssertFrame(frames[7], 5, 0x02, 0x40);
                 Assert.Equal("Download: done", Line.Status(form));
+
+                // Calibration values go low byte first behind the EEPROM address, the last byte too.
+                long mark = Line.Mark();
+                new ZenreroClass().SendCalibParams(new short[] { 0x1234, -2 }, 0, 0x010203);
+                AssertFrame(Line.Frames(mark).Single(), 2, 0x03, 0x02, 0x01, 0x34, 0x12, 0xFE, 0xFF);
             }
         }
 
@@ -46,6 +51,10 @@ namespace pegasus.Tests
                 AssertFrame(frames[7], 5, (byte)(sum >> 8), (byte)sum);
                 ProgressBar progress = Line.Get<ProgressBar>(form, "prgDownload");
                 Assert.Equal(progress.Maximum, progress.Value);
+
+                long mark = Line.Mark();
+                new StrandClass().SendCalibParams(new short[] { 0x1234, -2 }, 0, 0x010203);
+                AssertFrame(Line.Frames(mark).Single(), 2, 0x03, 0x02, 0x01, 0x34, 0x12, 0xFE, 0xFF);
             }
         }
 
@@ -67,6 +76,12 @@ namespace pegasus.Tests
                 AssertFrame(frames[6], 2, data.Skip(7));
                 AssertFrame(frames[7], 5, 0, 105);
                 Assert.Equal("Download: done", Line.Status(form));
+
+                // 512 slots and the 2 prefix bytes don't fit one DMX frame: nothing is sent.
+                long mark = Line.Mark();
+                vUsbDmxClass.tx_special_lowspeed(vUsbDmxClass.USBdevice, 512, new byte[513]);
+                vUsbDmxClass.tx_special_highspeed(vUsbDmxClass.USBdevice, 512, new byte[513]);
+                Assert.Empty(Line.Since(mark));
             }
         }
 
@@ -96,6 +111,13 @@ namespace pegasus.Tests
                 Assert.Equal("Please select a site type.", Line.Status(form));
                 Assert.Empty(Download(form, SiteType.Strand, noRecords));
                 Assert.Equal(noRecords + " is not a valid firmware file.", Line.Status(form));
+                // A record and the 3-byte EEPROM address must fit the 248 data bytes of a message.
+                string longRecords = Firmware(".fw", Header(new byte[] { 5 }, 1, 246).Concat(new byte[300]));
+                foreach (SiteType site in new[] { SiteType.Zenrero, SiteType.Strand, SiteType.Varilite })
+                {
+                    Assert.Empty(Download(form, site, longRecords));
+                    Assert.Equal(longRecords + " is not a valid firmware file.", Line.Status(form));
+                }
                 Assert.Empty(Download(form, SiteType.Telrofen, ""));
                 Assert.Equal(RdmClass.GetStatusString(0x0050), Line.Status(form));
             }
