@@ -389,16 +389,16 @@ namespace pegasus
         {
             // All RDM commands share the static pTx and rxdata, so they must not run at the same
             // time. Fields that a command does not set keep the values from the previous one.
-            pTx.data[18] = pTx.GetHighByte(0x1000);
-            pTx.data[19] = pTx.GetLowByte(0x1000);
-            pTx.data[17] = 0x30;
-            pTx.data[13] = 0x01;
-            pTx.data[20] = 1;//PDL
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x1000);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x1000);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x30;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
+            pTx.data[RdmPacket.RPKT_PDL] = 1;//PDL
 
             pTx.data[21] = on_off_value;
             // The frame length is the 21 header bytes (0x15) plus the parameter data length. For
             // identify that is 22.
-            pTx.len = (ulong)(0x15 + pTx.data[20]);
+            pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
             pTx.SetDestinationUID(uid);
             int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
             if (x < 0) return x;
@@ -409,12 +409,12 @@ namespace pegasus
         //class = set - 0x30
         public static int RdmFactoryReset(ulong uid)
         {
-            pTx.data[18] = pTx.GetHighByte(0x0090);
-            pTx.data[19] = pTx.GetLowByte(0x0090);
-            pTx.data[17] = 0x30;
-            pTx.data[13] = 0x01;
-            pTx.data[20] = 0;
-            pTx.len = (ulong)(0x15 + pTx.data[20]);
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x0090);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x0090);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x30;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
+            pTx.data[RdmPacket.RPKT_PDL] = 0;
+            pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
             pTx.SetDestinationUID(uid);
             int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
             if (x < 0) return x;
@@ -423,16 +423,16 @@ namespace pegasus
 
         public static int RdmUpdateLabel(ulong uid, string label)
         {
-            pTx.data[18] = pTx.GetHighByte(0x0082);
-            pTx.data[19] = pTx.GetLowByte(0x0082);
-            pTx.data[17] = 0x30;
-            pTx.data[13] = 0x01;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x0082);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x0082);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x30;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
             // Each char is cast to a byte, so only the low 8 bits of each character are sent. The
             // length is capped at the 235 bytes that the 256-byte packet holds after its header.
-            pTx.data[20] = (byte)Math.Min(label.Length, RdmPacket.RPKT_MAX_LEN - 0x15);
-            pTx.len = (ulong)(0x15 + pTx.data[20]);
+            pTx.data[RdmPacket.RPKT_PDL] = (byte)Math.Min(label.Length, RdmPacket.RPKT_MAX_LEN - 0x15);
+            pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
 
-            for (int i = 0; i < pTx.data[20]; i++)
+            for (int i = 0; i < pTx.data[RdmPacket.RPKT_PDL]; i++)
                 pTx.data[21 + i] = (byte)label[i];
 
             pTx.SetDestinationUID(uid);
@@ -444,12 +444,12 @@ namespace pegasus
 
         public static int RdmUpdateDMXAddress(ulong uid, string address)
         {
-            pTx.data[18] = pTx.GetHighByte(0x00F0);
-            pTx.data[19] = pTx.GetLowByte(0x00F0);
-            pTx.data[17] = 0x30;
-            pTx.data[13] = 0x01;
-            pTx.data[20] = 2;
-            pTx.len = (ulong)(0x15 + pTx.data[20]);
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x00F0);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x00F0);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x30;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
+            pTx.data[RdmPacket.RPKT_PDL] = 2;
+            pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
 
             // Convert.ToInt16 throws on text that is not a number, and on values outside
             // −32768..32767. The address goes out big-endian: 512 becomes 0x02, 0x00.
@@ -513,13 +513,11 @@ namespace pegasus
         public static int RdmGet(ulong uid, ushort pid, ref byte[] rxbuf)
         {
             pTx.len = 0x15;
-            pTx.data[18] = pTx.GetHighByte(pid);
-            pTx.data[19] = pTx.GetLowByte(pid);
-            // This writes 0x20, the value of the RX timeout status flag, into the command-class
-            // byte. Unmute and Mute likewise write 0x10 from the old-frame flag.
-            pTx.data[17] = VUSBDMX_BULK_STATUS_RX_TIMEOUT;
-            pTx.data[20] = 0x00;
-            pTx.data[13] = 0x01;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(pid);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(pid);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x20;//Class=Get
+            pTx.data[RdmPacket.RPKT_PDL] = 0x00;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
             pTx.SetDestinationUID(uid);
 
             int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxbuf);
@@ -535,11 +533,11 @@ namespace pegasus
             // pTx.len goes through a byte cast, so a txlen above 234 wraps, and vusbdmx_rdm then
             // sends a shorter frame than was filled in.
             pTx.len = (byte)(0x15 + txlen);
-            pTx.data[18] = pTx.GetHighByte(pid);
-            pTx.data[19] = pTx.GetLowByte(pid);
-            pTx.data[17] = VUSBDMX_BULK_STATUS_RX_TIMEOUT;
-            pTx.data[20] = (byte)txlen;
-            pTx.data[13] = 0x01;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(pid);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(pid);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x20;//Class=Get
+            pTx.data[RdmPacket.RPKT_PDL] = (byte)txlen;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
 
             for (int i = 0; i < txlen; i++)
                 pTx.data[21 + i] = txbuf[i];
@@ -554,11 +552,11 @@ namespace pegasus
 
         public static int RdmSet(ulong uid, int pid, byte[] tx_buf, byte tx_len, ref byte[] rx_buf, ref byte rx_len)
         {
-            pTx.data[18] = pTx.GetHighByte(pid);
-            pTx.data[19] = pTx.GetLowByte(pid);
-            pTx.data[17] = 0x30;//Class=Set
-            pTx.data[20] = tx_len;
-            pTx.data[13] = 0x01;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(pid);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(pid);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x30;//Class=Set
+            pTx.data[RdmPacket.RPKT_PDL] = tx_len;
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
 
             // tx_len is a byte, so this test never changes it. Lengths above 231 would overrun the
             // 256-byte packet.
@@ -652,9 +650,8 @@ namespace pegasus
                     str = "Flash Update was successful!";                    
                     break;
                 default:
-                    // Values that are not whole steps are decoded from their low byte only. 0x0E
-                    // and 0x1E are the ACK_TIMEOUT and ACK_TIMEOUT_ZERO values that ReadAckStatus
-                    // can return.
+                    // Values that are not whole steps are decoded from their low byte only, which
+                    // can also be one of the ACK_TIMEOUT values that ReadAckStatus returns.
                     s = (byte)(status & 0x00FF);
                     switch (s)
                     {
@@ -673,13 +670,13 @@ namespace pegasus
                         case 0x10:
                             str = "MCU program busy!";
                             break;
-                        case 0x0E:
+                        case ACK_TIMEOUT:
                             str = "RDM Timeout error!";
                             break;
                         case 0xFF:
                             str = "MCU program error!";
                             break;
-                        case 0x1E:
+                        case ACK_TIMEOUT_ZERO:
                             str = "RDM Timeout zero error!";
                             break;
                         default:
@@ -709,11 +706,11 @@ namespace pegasus
         public static int Unmute(uint h, byte u, ulong uid)
         {
             pTx.len = 0x15;
-            pTx.data[18] = pTx.GetHighByte(0x0003);
-            pTx.data[19] = pTx.GetLowByte(0x0003);
-            pTx.data[17] = VUSBDMX_BULK_STATUS_RX_OLD_FRAME;
-            pTx.data[13] = 0x01;
-            pTx.data[20] = 0x00;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x0003);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x0003);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x10;//Class=Discovery
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
+            pTx.data[RdmPacket.RPKT_PDL] = 0x00;
             pTx.SetDestinationUID(uid);
 
             rxdata = new byte[MAX_RDM_DEVICES];//Needs to be more that the length expected (22 normally)
@@ -725,11 +722,11 @@ namespace pegasus
         public static int Mute(uint h, byte u, ulong uid)
         {
             pTx.len = 0x15;
-            pTx.data[18] = pTx.GetHighByte(0x0002);
-            pTx.data[19] = pTx.GetLowByte(0x0002);
-            pTx.data[17] = VUSBDMX_BULK_STATUS_RX_OLD_FRAME;
-            pTx.data[13] = 0x01;
-            pTx.data[20] = 0x00;
+            pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x0002);
+            pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x0002);
+            pTx.data[RdmPacket.RPKT_CMDCLS] = 0x10;//Class=Discovery
+            pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
+            pTx.data[RdmPacket.RPKT_PDL] = 0x00;
             pTx.SetDestinationUID(uid);
 
             rxdata = new byte[MAX_RDM_DEVICES];//Needs to be more that the length expected (22 normally)
@@ -741,17 +738,17 @@ namespace pegasus
         private static int SendUniqueBranch(uint h, byte u, ulong uid_min, ulong uid_max, ushort rxsize, ref byte[] rxbuffer)
         {
 	        if(h == INVALID_HANDLE_VALUE)
-		        return -1;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 
 	        // The discovery packet is 21 header bytes plus 12 bytes of parameter data: the lower
 	        // UID at 21 and the upper UID at 27.
 	        pTx.len = 33;
 
-	        pTx.data[18] = pTx.GetHighByte(0x0001);
-	        pTx.data[19] = pTx.GetLowByte(0x0001);
-	        pTx.data[17] = VUSBDMX_BULK_STATUS_RX_OLD_FRAME;
-	        pTx.data[20] = 0x0C;
-	        pTx.data[13] = 0x01;	
+	        pTx.data[RdmPacket.RPKT_PIDHI] = pTx.GetHighByte(0x0001);
+	        pTx.data[RdmPacket.RPKT_PIDLO] = pTx.GetLowByte(0x0001);
+	        pTx.data[RdmPacket.RPKT_CMDCLS] = 0x10;//Class=Discovery
+	        pTx.data[RdmPacket.RPKT_PDL] = 0x0C;
+	        pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;	
 	        int ret; uint pos = 0;
 
 	        // The destination is always broadcast, because every responder in the range has to be
@@ -959,7 +956,7 @@ namespace pegasus
 	        // Payloads are limited to 252 bytes, so payload, header and checksum together stay
 	        // inside the 257-byte frame.
 	        if(h == INVALID_HANDLE_VALUE || len == 0 || buffer == null || len > 252)
-		        return -1;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 
 	        PackRdmFrame(ref fTx, len, ref buffer);
 
@@ -977,16 +974,16 @@ namespace pegasus
 	        for (i = 3; i > 0; i--)
 	        {
 		        if(!vUsbDmxClass.vusbdmx_tx(h, u, total_slots, myTxbuf, 
-			              ACK_TIMEOUT, TxTimeout,
+			              TxConfig, TxTimeout,
 			              TxBreak, TxMab, out slots_sent, ref status))
 		        {
 			         SetGlobalBuf("ERROR: vusbdmx_tx(): error!\n");
-			        return -10;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_TX;
 		        }
-                if (status == 0) 
+                if (status == VUSBDMX_BULK_STATUS_OK) 
                     break;
-                else if (status == 3)
-                    return -11;
+                else if (status == VUSBDMX_BULK_STATUS_UNIVERSE_WRONG)
+                    return (int)VUSBDMX_ERROR.VUSBDMX_RDM_UNIVERSE;
 
 		        SetGlobalBuf("WARNING: recovery needed.\n");
 		        myDebug("WARNING: recovery needed... after tx", myTxbuf, total_slots);
@@ -1000,7 +997,7 @@ namespace pegasus
 			        break_time, ref rx_slots, out break_pos, ref status))
 		        {
 			        SetGlobalBuf("ERROR: vusbdmx_rx(): error!\n");
-			        return -20;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX;
 		        }
 		        fRx.slots = rx_slots;
 		        Array.Copy((Array)rx_buf, (Array)fRx.data, rx_size);
@@ -1011,7 +1008,7 @@ namespace pegasus
 	        {
                 SetGlobalBuf("ERROR: recovery from previous recption failed\n");
                  myDebug("ERROR: recovery from previous recption failed\n", myTxbuf, total_slots); 
-		        return -10;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_TX;
 	        }
 	        // On success the return value is the number of slots sent, including the header and
 	        // checksum.
@@ -1026,7 +1023,7 @@ namespace pegasus
 	        byte status = 1; int i;  
 
 	        if(h == INVALID_HANDLE_VALUE || len == 0 || buffer == null || len > 252)
-		        return -1;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 
 	        PackRdmFrame(ref tFrame, len, ref buffer);
 
@@ -1041,16 +1038,16 @@ namespace pegasus
 	        for (i = 3; i > 0; i--)
 	        {
 		        if(!vUsbDmxClass.vusbdmx_tx(h, u, total_slots, myTxbuf, 
-			              ACK_TIMEOUT, TxTimeout,
+			              TxConfig, TxTimeout,
 			              TxBreak, TxMab, out slots_sent, ref status))
 		        {
 			         SetGlobalBuf("ERROR: vusbdmx_tx(): error!\n");
-			        return -10;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_TX;
 		        }
-                if (status == 0) 
+                if (status == VUSBDMX_BULK_STATUS_OK) 
                     break;
-                else if (status == 3)
-                    return -11;
+                else if (status == VUSBDMX_BULK_STATUS_UNIVERSE_WRONG)
+                    return (int)VUSBDMX_ERROR.VUSBDMX_RDM_UNIVERSE;
 
 		        SetGlobalBuf("WARNING: recovery needed.\n");
 		        rx_size = (ushort)tRecFrame.data.Length;
@@ -1063,7 +1060,7 @@ namespace pegasus
 			        break_time, ref rx_slots, out break_pos, ref status))
 		        {
 			        SetGlobalBuf("ERROR: vusbdmx_rx(): error!\n");
-			        return -20;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX;
 		        }
 		        tRecFrame.slots = rx_slots;
 		        Array.Copy((Array)rx_buf, (Array)tRecFrame.data, rx_size);
@@ -1071,7 +1068,7 @@ namespace pegasus
 	        if(i == 0)
 	        {
                 SetGlobalBuf("ERROR: recovery from previous recption failed\n");  
-		        return -10;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_TX;
 	        }
 	        return tFrame.slots;	
         }
@@ -1085,21 +1082,21 @@ namespace pegasus
 			                timeout, RxTimeoutRx, ref rx_slots, out break_pos, ref status))
 	        {
                 SetGlobalBuf("ERROR: vusbdmx_rx(): error!\n");
-		        return -20;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX;
 	        }
 	        if(status != 0)
 	        {
 		        // Status exactly 0x01 is a plain timeout. The other status values are bit flags
 		        // and are tested one by one.
-		        if(status == 0x01)
-			        return -21;
+		        if(status == VUSBDMX_BULK_STATUS_TIMEOUT)
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_TIMEOUT;
 		        if((status & VUSBDMX_BULK_STATUS_RX_FRAMEERROR) != 0)
-			        return -22;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_FRAMEERROR;
 		        // A missing break is treated as an error only when the caller needs one. Discovery
 		        // replies are sent without a break, so discovery passes false.
 		        if((status & VUSBDMX_BULK_STATUS_RX_NO_BREAK) != 0)
 			        if(NeedBreak == true)
-				        return -23;
+				        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_NOBREAK;
 		        if((status & VUSBDMX_BULK_STATUS_RX_OLD_FRAME) != 0)
 		        {
 			        SetGlobalBuf("WARNING: old frame not read\n");
@@ -1120,18 +1117,18 @@ namespace pegasus
         private static int AnalyseStandardResponse(ref RdmFrame f, ushort resultsize, ref byte[] result)
         {    
 	        if(f.slots < 5)
-		        return -24;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_LENGTH;
 	        if(f.data[0] != 0xCC)
-		        return -25;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_STARTCODE;
 	        if(f.data[1] != 0x01)
-		        return -26;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_SUBSTARTCODE;
 	        // size is the message length without the 3-byte header, which is the number of bytes
 	        // copied into result.
 	        int size = f.data[2] - 3;
 	        if(f.data[2]+2 != f.slots)
-		        return -24;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_LENGTH;
 	        if(VerifyChecksum(f) < 0)
-		        return -27;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_CHECKSUM;
 	
 	        // result is reallocated at exactly ressize bytes, so the caller's array is replaced by
 	        // this smaller one.
@@ -1164,14 +1161,14 @@ namespace pegasus
 	        uint slots;
 	        int i, len = 0; uint len_result = 0;
 
-	        result = new byte[257];
+	        result = new byte[RdmFrame.MAX_RDM_FRAME_LEN];
 	        result[0] = 0;
 
-	        byte[] tmp = new byte[257];
+	        byte[] tmp = new byte[RdmFrame.MAX_RDM_FRAME_LEN];
 
 	        slots = f.slots;
 	        // The scan is capped at 257 slots, the size of an RdmFrame buffer.
-	        if(slots > 257) slots = 257;
+	        if(slots > RdmFrame.MAX_RDM_FRAME_LEN) slots = RdmFrame.MAX_RDM_FRAME_LEN;
 	        i = 0;
 
 	        // Each discovery reply is found by skipping to the first 0xFE preamble, past all the
@@ -1191,10 +1188,10 @@ namespace pegasus
 		        }
 
 		        if(slots == 0)
-			        return -30;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_COLLISION;
 
 		        if(f.data[i] != 0xAA)
-			        return -30;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_COLLISION;
 
 		        i++;
 		        slots--;
@@ -1202,7 +1199,7 @@ namespace pegasus
 		        // After the separator there must be 16 bytes: 12 encoded UID bytes and 4 encoded
 		        // checksum bytes.
 		        if(slots < 16)
-			        return -30;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_COLLISION;
 
 		        // At least 12 bytes are always copied, even when fewer slots remain after i, so
 		        // that the checksum can run over the full 12.
@@ -1217,7 +1214,7 @@ namespace pegasus
 		        resp_xsum = (ushort)(((tmp[12] & tmp[13]) << 8) + 
 							        (tmp[14] & tmp[15]));
 		        if(xsum != resp_xsum)
-			        return -30;
+			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_COLLISION;
 		        len_result += 6;
 
 	            // A UID is stored only while it still fits in resultsize. len_result keeps
@@ -1260,7 +1257,7 @@ namespace pegasus
 
 	        if(h == INVALID_HANDLE_VALUE || txlen == 0 || txbuffer == null || 
 		        (rxsize > 0 && rxbuffer == null) || txlen > 252)
-		        return -1;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 	
 	        realrxsize = RdmClass.MAX_RDM_DEVICES;
 	        // rxbuffer is always replaced by a fresh 256-byte array here, whatever the caller
@@ -1315,12 +1312,12 @@ namespace pegasus
 	        // a receive timeout (-21) before the frame is checked.
 	        if(rxbuffer[16] != 0)
 	        {
-		        return -21;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_TIMEOUT;
 	        }
 	        // A reply whose PID differs from the requested one in either byte is rejected.
 	        if(txbuffer[18] != rxbuffer[21] || txbuffer[19] != rxbuffer[22])
 	        {
-		        return -21;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX_TIMEOUT;
 	        }
 	        // The reply is checked again in AnalyseStandardResponse, which replaces rxbuffer with
 	        // a new array holding only the message bytes that follow the 3-byte header, at most
@@ -1332,11 +1329,11 @@ namespace pegasus
         {
 	        int slots;
 	        float mytimeout;
-	        ushort realrxsize = 257;	/* Length + 1 for the 0xfe */
+	        ushort realrxsize = RdmFrame.MAX_RDM_FRAME_LEN;	/* Length + 1 for the 0xfe */
 
 	        if(h == INVALID_HANDLE_VALUE || txlen == 0 || txbuffer == null || 
 		        (rxsize > 0 && rxbuffer == null) || txlen > 252)
-		        return -1;
+		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 
             mytimeout = 0.01f;
 
@@ -1348,7 +1345,7 @@ namespace pegasus
 
             if (OldVersionTimeout > 0) RdmSleep(OldVersionTimeout);
 
-            rxbuffer = new byte[257];
+            rxbuffer = new byte[RdmFrame.MAX_RDM_FRAME_LEN];
             slots = rx(h, universe, mytimeout, false, realrxsize, ref rxbuffer);
 
 	        // In discovery a timeout means no responder lies in the branch. It counts as zero

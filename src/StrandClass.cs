@@ -34,8 +34,8 @@ namespace pegasus
         public byte mEEpromFlag;
         public uint mChecksum;
         public byte[] dateArray = new byte[5];
-        private byte[] mSyncBuff = new byte[255];
-        public byte[] XMitBuffer = new byte[255];
+        private byte[] mSyncBuff = new byte[kMAX_BYTES_PER_MSG];
+        public byte[] XMitBuffer = new byte[kMAX_BYTES_PER_MSG];
 		// handle to files and independent directories for each firmware
         public string currentDir;
         public string savedDir;

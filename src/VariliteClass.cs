@@ -194,7 +194,7 @@ namespace pegasus
 				XMitBuffer[i+6] = iRecord[i];
 			}
 			ConstructMsg(iAddress,kOS_RECORD, iSize);
-			ushort xmits = (ushort)(iSize+7);
+			ushort xmits = (ushort)(iSize+kMIN_MSG_SIZE);
 			if(highSpeed)
 				vUsbDmxClass.tx_special_highspeed(vUsbDmxClass.USBdevice,xmits,XMitBuffer);
 			else

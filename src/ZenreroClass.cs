@@ -208,7 +208,7 @@ namespace pegasus
 
             if (vUsbDmxClass.msgCount > 0)
             {
-                ushort bytestoSend = (UInt16)(iSize + 7);
+                ushort bytestoSend = (UInt16)(iSize + kMIN_MSG_SIZE);
 
                 vUsbDmxClass.tx_special(vUsbDmxClass.USBdevice, bytestoSend, XMitBuffer);
             }
@@ -233,7 +233,7 @@ namespace pegasus
 
             // The byte cast wraps when iDataBytes is more than 248; 248 data bytes give 255, which
             // still fits XMitBuffer.
-            ttlBytes = (byte)(iDataBytes + 7);
+            ttlBytes = (byte)(iDataBytes + kMIN_MSG_SIZE);
 
             XMitBuffer[0] = (byte)(iAddress & 0xff);
             XMitBuffer[1] = (byte)((iAddress >> 8) & 0xff);
