@@ -138,7 +138,7 @@ namespace pegasus
             // define the start at rxbuf[20]
             int buf_ptr = 20;
             // This is a byte count, and each slot takes 5 bytes (2 for the number, 1 for the type,
-            // 2 for the default). For example, 15 gives 3 channels; 255 at most gives 51.
+            // 2 for the label). For example, 15 gives 3 channels; 255 at most gives 51.
             int num_slots = rxbuf[buf_ptr];
             int num_channels = num_slots / 5;
 
@@ -174,17 +174,17 @@ namespace pegasus
             for (int i = 0; (i < num_channels) && (buf_ptr + 5 < 256); i++)
             {
                 ushort slot_num = 0;
-                ushort def = 0;
+                ushort slot_label = 0;
                 byte type = 0;
 
                 // Two-byte fields are read high byte first.
                 slot_num = (ushort)(rxbuf[buf_ptr++] << 8);
                 slot_num |= rxbuf[buf_ptr++];
                 type = rxbuf[buf_ptr++];
-                def = (ushort)(rxbuf[buf_ptr++] << 8);
-                def |= rxbuf[buf_ptr++];
+                slot_label = (ushort)(rxbuf[buf_ptr++] << 8);
+                slot_label |= rxbuf[buf_ptr++];
 
-                slots[i] = new Slot_Info(slot_num, type, def);
+                slots[i] = new Slot_Info(slot_num, type, slot_label);
             }
 
             // clear the dmx values (including the start code)
@@ -203,7 +203,7 @@ namespace pegasus
             int cur_x = 30;
             int tBar_width = 42;
             int width_padding = 30;
-            byte[] lang = new byte[2];
+            byte[] slot_param = new byte[2];
             byte[] descbuf = new byte[256];
 
             // Stopping at i + DMX_Address = 511 keeps the highest written index (i + 1 +
@@ -246,11 +246,11 @@ namespace pegasus
                 lbl.BringToFront();
                                 
                 // The channel index is passed high byte first as the two-byte parameter.
-                lang[0] = (byte)(i >> 8);
-                lang[1] = (byte)(i);
+                slot_param[0] = (byte)(i >> 8);
+                slot_param[1] = (byte)(i);
                 if (has_slot_desc)
                 {
-                    if (RdmClass.RdmGetDesc(device_ID, 0x121, lang, 2, ref descbuf) >= 0)
+                    if (RdmClass.RdmGetDesc(device_ID, 0x121, slot_param, 2, ref descbuf) >= 0)
                     {
                         // The length byte sits at descbuf[20] and the text starts at descbuf[23].
                         // A length of 8 reads descbuf[23..28]. If the call fails, the label stays

@@ -428,7 +428,7 @@ namespace pegasus
         private void btnControl_Click(object sender, EventArgs e)
         {
             ulong uid;
-            byte[] rxbuf = new byte[RdmClass.MAX_RDM_DEVICES];
+            byte[] rxbuf = new byte[RdmClass.MAX_RDM_RX_LEN];
             FixtureControl fixture;
 
             if (!SelectedDevice(out uid))

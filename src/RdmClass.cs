@@ -80,7 +80,7 @@ namespace pegasus
 
         public static RdmDeviceInfo rdmDeviceInfo = new RdmDeviceInfo();
 
-        public const int MAX_RDM_DEVICES = 256;
+        public const int MAX_RDM_RX_LEN = 256;
         public const int MAX_RDM_DEVICE_INFO_BYTES = 19;
         public const int RDM_UNABLE_TO_COMMUNICATE = -1;
         public const int RDM_UNABLE_TO_OPEN_FILE = -2;
@@ -400,7 +400,7 @@ namespace pegasus
             // identify that is 22.
             pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
             pTx.SetDestinationUID(uid);
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -416,7 +416,7 @@ namespace pegasus
             pTx.data[RdmPacket.RPKT_PDL] = 0;
             pTx.len = (ulong)(0x15 + pTx.data[RdmPacket.RPKT_PDL]);
             pTx.SetDestinationUID(uid);
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -437,7 +437,7 @@ namespace pegasus
 
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata); ;
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata); ;
             if (x < 0) return x;
             return 0;
         }
@@ -460,7 +460,7 @@ namespace pegasus
 
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata); ;
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata); ;
             if (x < 0) return x;
             return 0;
         }
@@ -469,7 +469,7 @@ namespace pegasus
         public static int RdmCheck(ulong uid, string fileName)
         {
             int i = 0;
-            byte[] rxdata = new byte[MAX_RDM_DEVICES];
+            byte[] rxdata = new byte[MAX_RDM_RX_LEN];
 
             for(; i < MAX_RDM_DEVICE_INFO_BYTES; ++i)
                 rdmDeviceInfo.bytes[i] = 0;
@@ -509,7 +509,7 @@ namespace pegasus
         }
 
         //Function Returns 0 if success, < 0 if there was a problem
-        //rxbuf will need to be at least MAX_RDM_DEVICES in length
+        //rxbuf will need to be at least MAX_RDM_RX_LEN in length
         public static int RdmGet(ulong uid, ushort pid, ref byte[] rxbuf)
         {
             pTx.len = 0x15;
@@ -520,14 +520,14 @@ namespace pegasus
             pTx.data[RdmPacket.RPKT_PORT_ID] = 0x01;
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxbuf);
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxbuf);
             if (x < 0) return x;
 
             return 0;
         }
 
         //Function Returns 0 if success, < 0 if there was a problem
-        //rxbuf will need to be at least MAX_RDM_DEVICES in length
+        //rxbuf will need to be at least MAX_RDM_RX_LEN in length
         public static int RdmGetDesc(ulong uid, ushort pid, byte[] txbuf, int txlen, ref byte[] rxbuf)
         {
             // pTx.len goes through a byte cast, so a txlen above 234 wraps, and vusbdmx_rdm then
@@ -544,7 +544,7 @@ namespace pegasus
 
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxbuf);
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxbuf);
             if (x < 0) return x;
 
             return 0;
@@ -713,8 +713,8 @@ namespace pegasus
             pTx.data[RdmPacket.RPKT_PDL] = 0x00;
             pTx.SetDestinationUID(uid);
 
-            rxdata = new byte[MAX_RDM_DEVICES];//Needs to be more that the length expected (22 normally)
-            int x = vusbdmx_rdm(h, u, (ushort)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
+            rxdata = new byte[MAX_RDM_RX_LEN];//Needs to be more that the length expected (22 normally)
+            int x = vusbdmx_rdm(h, u, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -729,8 +729,8 @@ namespace pegasus
             pTx.data[RdmPacket.RPKT_PDL] = 0x00;
             pTx.SetDestinationUID(uid);
 
-            rxdata = new byte[MAX_RDM_DEVICES];//Needs to be more that the length expected (22 normally)
-            int x = vusbdmx_rdm(h, u, (byte)pTx.len, pTx.data, MAX_RDM_DEVICES, ref rxdata);
+            rxdata = new byte[MAX_RDM_RX_LEN];//Needs to be more that the length expected (22 normally)
+            int x = vusbdmx_rdm(h, u, (byte)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -1239,7 +1239,7 @@ namespace pegasus
 	        myDebug("--- Discovery --- : ", result, len);
 	        return (int)len_result;
         }
-        static byte[] rxdata = new byte[256];
+        static byte[] rxdata = new byte[MAX_RDM_RX_LEN];
         static RdmPacket pTx = new RdmPacket();
 
         private static int vusbdmx_rdm(uint h, byte universe, ushort txlen, byte[] txbuffer, ushort rxsize, ref byte[] rxbuffer)
@@ -1259,7 +1259,7 @@ namespace pegasus
 		        (rxsize > 0 && rxbuffer == null) || txlen > 252)
 		        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_INPUT;
 	
-	        realrxsize = RdmClass.MAX_RDM_DEVICES;
+	        realrxsize = MAX_RDM_RX_LEN;
 	        // rxbuffer is always replaced by a fresh 256-byte array here, whatever the caller
 	        // passed in. The zeroing above therefore only clears the caller's old array.
 	        rxbuffer = new byte[realrxsize];

@@ -99,14 +99,14 @@ namespace pegasus
 		/// </summary>
 		public string getFile(string fileFullPath)
 		{
-			char[] fileFEcs;
+			char[] fullPath;
 			int  fullPathLen = fileFullPath.Length;
 			int TempIndex=0;
-			fileFEcs = fileFullPath.ToCharArray();
+			fullPath = fileFullPath.ToCharArray();
 			int i;
 			for (i = fullPathLen-1; i > 0; i--) 
 			{
-				if(fileFEcs[i] == '\\' ||fileFEcs[i] == '/')
+				if(fullPath[i] == '\\' ||fullPath[i] == '/')
 				{
 					TempIndex = i+1;
 					break;
@@ -122,14 +122,14 @@ namespace pegasus
 		/// </summary>
 		public string getDirectory(string fileFullPath)
 		{
-			char[] fileFEcs;
+			char[] fullPath;
 			int  fullPathLen = fileFullPath.Length;
 			int TempIndex=0;
-			fileFEcs = fileFullPath.ToCharArray();
+			fullPath = fileFullPath.ToCharArray();
 			int i;
 			for (i = fullPathLen-1; i > 0; i--) 
 			{
-				if(fileFEcs[i] == '\\' ||fileFEcs[i] == '/')
+				if(fullPath[i] == '\\' ||fullPath[i] == '/')
 				{
 					TempIndex = i;
 					break;

@@ -78,7 +78,7 @@ namespace pegasus.Tests
         [Fact]
         public void FactoryResetBringsBackTheAddress()
         {
-            byte[] rxbuf = new byte[RdmClass.MAX_RDM_DEVICES];
+            byte[] rxbuf = new byte[RdmClass.MAX_RDM_RX_LEN];
             using (MainForm form = Line.Open())
             {
                 Line.Select(form, Wash2);
