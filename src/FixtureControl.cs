@@ -123,9 +123,7 @@ namespace pegasus
             for (int i = 0; i < slot_end; i++)
             {
 
-                ushort sslot_num = 0;
-                sslot_num = (ushort)(i);
-                slots[i] = new Slot_Info(sslot_num);
+                slots[i] = new Slot_Info((ushort)i);
             }
 
             // clear the dmx values (including the start code)

@@ -310,8 +310,7 @@ namespace pegasus
                 }
             }
 
-            string str3 = temp.ToString();
-            errstr = errstr + ", Found a " + str3;
+            errstr = errstr + ", Found a " + temp.ToString();
             SetGlobalBuf(errstr);
         
             uint t = 0;
@@ -437,7 +436,7 @@ namespace pegasus
 
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata); ;
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -460,7 +459,7 @@ namespace pegasus
 
             pTx.SetDestinationUID(uid);
 
-            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata); ;
+            int x = vusbdmx_rdm(hnd, universe, (ushort)pTx.len, pTx.data, MAX_RDM_RX_LEN, ref rxdata);
             if (x < 0) return x;
             return 0;
         }
@@ -880,14 +879,12 @@ namespace pegasus
 
         private static ushort CalcXSum(byte[] buf, ushort slots)
         {
-	        ushort xsum = 0; byte[] data;
-	        xsum = 0;
-	        data = buf;
+	        ushort xsum = 0;
 	        int datapos = 0;
 	        while(slots-- > 0)
 	        {
 		        // This is a plain 16-bit sum of the bytes, so it wraps modulo 65536.
-		        xsum += (ushort)data[datapos];
+		        xsum += buf[datapos];
 		        datapos++;
 	        }
 	        return xsum;
@@ -966,7 +963,7 @@ namespace pegasus
     
 	        byte[] myTxbuf = new byte[fTx.data.Length + 10];
 
-	        Array.Copy((Array)fTx.data, (Array)myTxbuf, fTx.data.Length);
+	        Array.Copy(fTx.data, myTxbuf, fTx.data.Length);
 	        total_slots = fTx.slots;
 	        // The send is tried up to 3 times. Status 0 means it went out. Status 3 (wrong
 	        // universe) returns -11 at once. Any other status first reads and discards a pending
@@ -1000,7 +997,7 @@ namespace pegasus
 			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX;
 		        }
 		        fRx.slots = rx_slots;
-		        Array.Copy((Array)rx_buf, (Array)fRx.data, rx_size);
+		        Array.Copy(rx_buf, fRx.data, rx_size);
 		        myDebug("WARNING: recovery needed... after rx", rx_buf, rx_slots);
 	        }
 	        // i reaches 0 only when all 3 attempts failed to finish with status 0.
@@ -1033,7 +1030,7 @@ namespace pegasus
     
 	        byte[] myTxbuf = new byte[tFrame.data.Length + 10];
 	
-	        Array.Copy((Array)tFrame.data, (Array)myTxbuf, tFrame.data.Length);
+	        Array.Copy(tFrame.data, myTxbuf, tFrame.data.Length);
 	        total_slots = tFrame.slots;
 	        for (i = 3; i > 0; i--)
 	        {
@@ -1063,7 +1060,7 @@ namespace pegasus
 			        return (int)VUSBDMX_ERROR.VUSBDMX_RDM_RX;
 		        }
 		        tRecFrame.slots = rx_slots;
-		        Array.Copy((Array)rx_buf, (Array)tRecFrame.data, rx_size);
+		        Array.Copy(rx_buf, tRecFrame.data, rx_size);
 	        }
 	        if(i == 0)
 	        {
@@ -1134,11 +1131,11 @@ namespace pegasus
 	        // this smaller one.
 	        if(result != null)
 	        {
-		        int ressize = (int)(size);
+		        int ressize = size;
 		        if(ressize > resultsize)
-			        ressize = (int)(resultsize);
+			        ressize = resultsize;
 		        result = new byte[ressize];
-		        Array.Copy((Array)f.data, 3, (Array)result, 0, ressize);
+		        Array.Copy(f.data, 3, result, 0, ressize);
 		         myDebug("-------Standard--------      : ", result, ressize);
 	        }
 
@@ -1206,7 +1203,7 @@ namespace pegasus
 		        int copy_len = f.slots - i;
 		        if(copy_len < 12)
 			        copy_len = 12;
-		        Array.Copy((Array)f.data, i, (Array)tmp, 0, copy_len);
+		        Array.Copy(f.data, i, tmp, 0, copy_len);
 
 		        xsum = CalcXSum(tmp, 12);
 		        // Every real byte is sent as a pair of bytes, and ANDing the two recovers it. The
@@ -1268,12 +1265,12 @@ namespace pegasus
 	        float defp = 0.00035f;
 	        // The transmit estimate is 0.35 ms plus 48 µs per slot, counting 3 header slots. For
 	        // txlen 21 that is 0.00035 + 24 × 0.000048 ≈ 1.5 ms.
-	        float defl = (float)(txlen + 3) * 0.000048f;
+	        float defl = (txlen + 3) * 0.000048f;
 	        def_tx_timeout = defp + defl;
             // The receive estimate is 2 ms plus 144 µs per slot for 261 slots (256 + 5), which
             // comes to about 39.6 ms. The whole timeout is therefore about 41 ms.
-            def_rx_timeout = (float)(0.001f + 0.001f);
-	        def_rx_timeout += (float)(realrxsize + 5) * 0.000144f;
+            def_rx_timeout = 0.001f + 0.001f;
+	        def_rx_timeout += (realrxsize + 5) * 0.000144f;
 
 	        mytimeout = def_tx_timeout + def_rx_timeout;
 
@@ -1304,9 +1301,8 @@ namespace pegasus
             if (rxbuffer.Length < slots)
             {
                 slots = rxbuffer.Length;
-                string str3 = "vusbdmx_rdm ERROR: Slots= " + slots.ToString() + " != " + rxbuffer.Length.ToString() + " = rxbuffer.Length";
             }
-            Array.Copy((Array)rxbuffer, (Array)fRx.data, slots);
+            Array.Copy(rxbuffer, fRx.data, slots);
             
 	        // Byte 16 of the reply is read as a response status; any nonzero value is reported as
 	        // a receive timeout (-21) before the frame is checked.
@@ -1372,7 +1368,7 @@ namespace pegasus
                 return slots;
 	        }
             fRx.slots = (ushort)slots;
-	        Array.Copy((Array)rxbuffer, (Array)fRx.data, slots);
+	        Array.Copy(rxbuffer, fRx.data, slots);
              myDebug("----- v_drdm_rx():    ", rxbuffer);
  
 	        // The slot count is passed as the result size, so a reply decodes to at most slots/6

@@ -105,7 +105,6 @@ namespace pegasus
         {
             StringBuilder tempString = new StringBuilder("", kMAX_STR_LEN);
             byte[] bufNow = new byte[kMAX_STR_LEN];
-            byte tempByte;
 
             // An empty file leaves every header field unchanged.
             if (binReader.PeekChar() != -1)
@@ -115,8 +114,7 @@ namespace pegasus
                 dateArray = binReader.ReadBytes(4);
                 mNumLumIds = binReader.ReadByte();
 
-                tempByte = binReader.ReadByte();
-                mLumId = tempByte;
+                mLumId = binReader.ReadByte();
 
 
                 bufNow = binReader.ReadBytes(kMAX_STR_LEN);
@@ -129,21 +127,16 @@ namespace pegasus
                 mLumIdStr = tempString.ToString();
 
 
-                tempByte = binReader.ReadByte();
                 // Record count and record length are stored big-endian in the file: high byte
                 // first. Bytes 0x01, 0x00 give 256.
-                mNumRecords = tempByte << 8;
-                tempByte = binReader.ReadByte();
-                mNumRecords += tempByte;
+                mNumRecords = binReader.ReadByte() << 8;
+                mNumRecords += binReader.ReadByte();
 
-                tempByte = binReader.ReadByte();
-                mRecordLen = tempByte << 8;
-                tempByte = binReader.ReadByte();
-                mRecordLen += tempByte;
+                mRecordLen = binReader.ReadByte() << 8;
+                mRecordLen += binReader.ReadByte();
 
                 
-                tempByte = binReader.ReadByte();
-                mEEpromFlag = tempByte;
+                mEEpromFlag = binReader.ReadByte();
             }
         }
 
@@ -156,13 +149,13 @@ namespace pegasus
             dateArray[1] = (byte) day;
             dateArray[2] = (byte) yr;
 
-            mNumLumIds = (byte) 1;
+            mNumLumIds = 1;
 
             mLumId = (byte) lumId;
 
             // Record length here is the value of kMAX_NUM_FILES_NEW, 64, rather than one read from
             // a file.
-            mRecordLen = (int) kMAX_NUM_FILES_NEW;
+            mRecordLen = kMAX_NUM_FILES_NEW;
 
             // for EEP
             mEEpromFlag = 0x01;
@@ -176,17 +169,17 @@ namespace pegasus
 
             // This overload uses a fixed date instead of the reader's contents; binReader is not
             // read.
-            dateArray[0] = (byte)7;
-            dateArray[1] = (byte)12;
-            dateArray[2] = (byte)10;
+            dateArray[0] = 7;
+            dateArray[1] = 12;
+            dateArray[2] = 10;
 
-            mNumLumIds = (byte)1;
+            mNumLumIds = 1;
 
             mLumId = (byte)lumId;
 
             // this argument isn't sent since the eeprom controls
 			// block size transfer
-            mRecordLen = (int) kMAX_NUM_FILES_NEW;
+            mRecordLen = kMAX_NUM_FILES_NEW;
 
             mEEpromFlag = 0x01;
 
@@ -233,16 +226,16 @@ namespace pegasus
             totalSize = (byte) (iDataBytes + kMIN_MSG_SIZE);
 
             // construct first 6 bytes of header
-            XMitBuffer[0] = (byte) (iAddress & (byte) 0xff);
-            XMitBuffer[1] = (byte) ((iAddress >> 8) & (byte) 0xff);
-            XMitBuffer[2] = (byte) iCommand;
-            XMitBuffer[3] = (byte) totalSize;
-            XMitBuffer[4] = (byte) 0x00;
+            XMitBuffer[0] = (byte) (iAddress & 0xff);
+            XMitBuffer[1] = (byte) ((iAddress >> 8) & 0xff);
+            XMitBuffer[2] = iCommand;
+            XMitBuffer[3] = totalSize;
+            XMitBuffer[4] = 0x00;
              
             // all but the record command reset the message count
             if(iCommand != kOS_RECORD)
                 mMsgCnt = 0;
-            XMitBuffer[5] = (byte) mMsgCnt;
+            XMitBuffer[5] = mMsgCnt;
             mMsgCnt++;
 
             // Sums every byte before the checksum slot, so payload bytes must already be in
@@ -256,15 +249,15 @@ namespace pegasus
         public void SendStartOSDownload(ushort iAddress, byte iLumID,
                                         byte[] iVer, byte iEEpromFlag)
         {
-            XMitBuffer[6] = (byte) iLumID;
+            XMitBuffer[6] = iLumID;
 
             XMitBuffer[7] = iVer[0];
 
             XMitBuffer[8] = iVer[1];
 
-            XMitBuffer[9] = (byte) iVer[2];
+            XMitBuffer[9] = iVer[2];
 
-            XMitBuffer[10] = (byte) iVer[3];
+            XMitBuffer[10] = iVer[3];
 
             // Any nonzero flag is normalized to 1 on the wire.
             if (iEEpromFlag == 0)
@@ -274,7 +267,7 @@ namespace pegasus
 
             ConstructMsg(iAddress, kOS_DOWNLOAD, 6);
             // 6 payload bytes plus 7 framing bytes make 13.
-            ushort lengthToApp = (ushort) 13;
+            ushort lengthToApp = 13;
             
             // A message count of zero is treated as the adapter being unplugged. The start message
             // is then not sent, and the user is told to reconnect.
@@ -302,7 +295,7 @@ namespace pegasus
                 // clear it before a download and pass it to SendDownloadComplete afterward.
                 for (int i = 0; i < lengthRead; i++)
                     mChecksum += bufTemp[i];
-                bufTemp[lengthRead] = (byte)0x0;
+                bufTemp[lengthRead] = 0x0;
                 SendOSRecord(kBROADCAST_ADDR, bufTemp, (byte) lengthRead);
                 
 
@@ -327,7 +320,7 @@ namespace pegasus
             {
                 for (int i = 0; i < (lengthRead + 3); i++)
                     mChecksum += bufTemp[i];
-                bufTemp[lengthRead + 3] = (byte)0x00;
+                bufTemp[lengthRead + 3] = 0x00;
                 SendOSRecord(kBROADCAST_ADDR, bufTemp, (byte) (lengthRead + 3));
             }
         }
@@ -369,7 +362,7 @@ namespace pegasus
             XMitBuffer[6] = (byte) ((iChecksum >> 8) & 0xff);
 
             ConstructMsg(iAddress, kDOWNLOAD_COMPLETE, 2);
-            ushort lengthToApp = (ushort) 9;
+            ushort lengthToApp = 9;
             vUsbDmxClass.tx_special(vUsbDmxClass.USBdevice,
                                     lengthToApp, XMitBuffer);
         }

@@ -225,9 +225,8 @@ namespace pegasus
                 }
                 fs.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string ex = e.Message;
                 // A short or unreadable file still has its stream closed.
                 if (fs != null)
                     fs.Close();

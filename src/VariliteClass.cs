@@ -252,9 +252,9 @@ namespace pegasus
 			int xmit = binReader.Read(xbuff ,0,mRecordLen+3);
 			if (xmit > 0) {
 			for (i = 0; i < xmit; i++) {
-			mChecksum += xbuff [i + 0];
+			mChecksum += xbuff [i];
 			}
-			xbuff[i + 0] = 0;
+			xbuff[i] = 0;
 				SendOSRecord (kBROADCAST_ADDR, xbuff, (byte)xmit);
 			}
 		}

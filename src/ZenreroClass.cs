@@ -295,7 +295,7 @@ namespace pegasus
             byte[] byteSend = new byte[275];
             // mChecksum adds up only the file bytes, and the caller must reset it before a
             // download.
-            count = binReader.Read(byteSend, 0, (int)mRecordLen);
+            count = binReader.Read(byteSend, 0, mRecordLen);
 
             if (count > 0)
             {
@@ -304,7 +304,7 @@ namespace pegasus
                     mChecksum = mChecksum + byteSend[i];
                 }
 
-                byteSend[count] = (byte)0x00;
+                byteSend[count] = 0x00;
                 SendOSRecord(kBROADCAST_ADDR, byteSend, (byte)count);
             }
         }
@@ -321,7 +321,7 @@ namespace pegasus
             
             // The 3-byte little-endian EEPROM address comes before the data and is counted in the
             // checksum.
-            count = binReader.Read(byteSend, 3, (int)mRecordLen);
+            count = binReader.Read(byteSend, 3, mRecordLen);
 
             if (count > 0)
             {
@@ -330,7 +330,7 @@ namespace pegasus
                     mChecksum = mChecksum + byteSend[i];
                 }
 
-                byteSend[count + 3] = (byte)0x00;
+                byteSend[count + 3] = 0x00;
                 SendOSRecord(kBROADCAST_ADDR, byteSend, (byte)(count + 3));
             }
 
